@@ -162,6 +162,7 @@ namespace WebfaringSetup
                     Status("Getting Webfaring ready", "", 0);
                     payload = await Task.Run(() => Unpack(len));
                     Status("Ready to install", "", 1);
+                    if (wantInstall) RunInstall();
                     return payload;
                 }
                 Status("Checking for the newest Webfaring", "", 0);
