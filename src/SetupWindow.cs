@@ -418,7 +418,7 @@ namespace WebfaringSetup
             // an install.
             if (installStarted) return;
             installStarted = true;
-            // This runs off the UI thread, so UI state is read through El2 and updates go through
+            // This runs off the UI thread, so UI state is read through OnUi and updates go through
             // Status or the dispatcher.
             Task.Run(() =>
             {
@@ -438,7 +438,7 @@ namespace WebfaringSetup
                     // An existing machine-wide copy is updated for all users, as FindInstalledExe
                     // recorded in machineWide.
                     string args = (machineWide ? "/S /allusers" : "/S /currentuser") +
-                        (El2(() => El<CheckBox>("DesktopBox").IsChecked == true) ? "" : " /nodesktop");
+                        (OnUi(() => El<CheckBox>("DesktopBox").IsChecked == true) ? "" : " /nodesktop");
                     // installDir is set only by PickDir, and the Change button is disabled when
                     // updating.
                     if (installDir != null) args += " /D=" + installDir;
@@ -454,7 +454,7 @@ namespace WebfaringSetup
                     Status("Webfaring is installed", "", 1);
                     Dispatcher.Invoke(() => El<Button>("FinishBtn").Content = "Open Webfaring");
                     // If the user pressed Finish during the install, Done runs now.
-                    if (El2(() => finishing)) Dispatcher.Invoke((Action)Done);
+                    if (OnUi(() => finishing)) Dispatcher.Invoke((Action)Done);
                 }
                 catch (Exception ex)
                 {
@@ -647,7 +647,7 @@ namespace WebfaringSetup
         /// <summary>
         /// Runs f on the UI thread and waits for its result.
         /// </summary>
-        T El2<T>(Func<T> f) { return Dispatcher.Invoke(f); }
+        T OnUi<T>(Func<T> f) { return Dispatcher.Invoke(f); }
 
         static SolidColorBrush Brush(string hex)
         { return (SolidColorBrush)new BrushConverter().ConvertFromString(hex); }
