@@ -83,7 +83,7 @@ namespace WebfaringSetup
             logo.CacheOption = BitmapCacheOption.OnLoad;
             logo.EndInit();
             El<Image>("Logo").Source = logo;
-            El<TextBlock>("By").Margin = new Thickness(Math.Round(41.724179104477614), 0, 0, 0);
+            El<TextBlock>("By").Margin = new Thickness(42, 0, 0, 0);
 
             // ── Wire up ──
             El<FrameworkElement>("TitleBar").MouseLeftButtonDown += (s, e) =>
