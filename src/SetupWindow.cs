@@ -233,7 +233,7 @@ namespace WebfaringSetup
                 f.Seek(entryEnd - 16, SeekOrigin.Begin);
                 byte[] tail = new byte[16];
                 f.Read(tail, 0, 16);
-                if (Encoding.ASCII.GetString(tail, 8, 8) != "WFPAYLD1") return false;
+                if (Encoding.ASCII.GetString(tail, 8, 8) != Info.PayloadMark) return false;
                 len = BitConverter.ToInt64(tail, 0);
                 // A zero, negative or oversized length means no usable package, so the release is
                 // downloaded instead.
