@@ -1,9 +1,6 @@
 using System;
 using System.Net;
 using System.Windows;
-using System.Windows.Controls;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace WebfaringSetup
 {

@@ -1,9 +1,3 @@
-using System;
-using System.Media;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Interop;
-
 namespace WebfaringSetup
 {
     internal static class Info

@@ -1,7 +1,3 @@
-using System;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-
 namespace WebfaringSetup
 {
     /// <summary>
